@@ -520,7 +520,7 @@ namespace RISClientInstaller
         private static bool CheckFrameworkInstalledFromRegistry()
         {
             bool rs = false;
-            using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, Environment.MachineName).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
+            using (RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
             {
                 if (ndpKey != null && ndpKey.GetValue("Release") != null)
                 {
