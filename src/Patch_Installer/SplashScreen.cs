@@ -10,7 +10,6 @@ namespace RISClientInstaller
             this.FormBorderStyle = FormBorderStyle.None;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.ShowInTaskbar = false;
-            this.Text = "RIS Client Installer";
             this.BackgroundImage = Properties.Resources.RIS_Splash;
             this.ClientSize = this.BackgroundImage.Size;
         }
