@@ -157,7 +157,7 @@ namespace RISClientInstaller
 
                                 if (lowerbuild)
                                 {
-                                    Process[] instance = Process.GetProcessesByName("Lanvirio RIS");
+                                    Process[] instance = Process.GetProcessesByName("Carestream RIS");
                                     if (instance.Length !=0)
                                     {
                                         MessageBox.Show("RIS is running. please close RIS and hit launch again");
@@ -172,7 +172,7 @@ namespace RISClientInstaller
                                         try
                                         {
                                             string filesAndFolderschanges = ReadWebFile(RISAppWebLocation.ToString() + "/Patch/PatchFilesChanged.txt").Replace("~~", "\r\n");
-                                            string[] fileParts = filesAndFolderschanges.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None); 
+                                            string[] fileParts = filesAndFolderschanges.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries); 
                                             foreach (string file in fileParts)
                                             {
                                                 if (!file.ToLower().EndsWith("lanvirio ris.exe"))
@@ -275,7 +275,7 @@ namespace RISClientInstaller
 
                     try
                     {
-                        File.Move(Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.zip", Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.7z");
+                        File.Copy(Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.zip", Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.7z", true);
                         File.Delete(Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.zip");
 
                     }
@@ -302,8 +302,11 @@ namespace RISClientInstaller
                         tmp.PreserveDirectoryStructure = true;
                         tmp.ExtractArchive(Path.GetDirectoryName(Application.ExecutablePath));
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        ShowMessageBoxError("Error while extracting Elevated Zip file. " + ex.ToString());
+                        return;
+                    }
                 }
                 
                 

@@ -92,7 +92,7 @@ namespace RISClientInstaller.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
             File.WriteAllText(settings, "pacshost=PACS\r\nstation=ws1");
             Fake(Path.Combine(web, "Patch", "Lanvirio RIS.exe"), "6.1.2.9");
-            Serve("Patch/PatchFilesChanged.txt", @"Lanvirio RIS.exe~~Lib\Helper.dll~~Other.pdb~~Lanvirio RIS.pdb");
+            Serve("Patch/PatchFilesChanged.txt", "Lanvirio RIS.exe~~Lib\\Helper.dll~~Other.pdb~~Lanvirio RIS.pdb\r\n");
             Serve("Patch/Lib/Helper.dll", "helper");
             Serve("Patch/Other.pdb", "pdb");
             Serve("Patch/Lanvirio RIS.pdb", "pdb");
@@ -101,6 +101,17 @@ namespace RISClientInstaller.Tests
             //an installed client has these folders
             string loadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Carestream", "RIS");
             Directory.CreateDirectory(Path.Combine(loadPath, "RisPacsIntegration"));
+
+            //while the client runs, nothing is patched
+            string running = Path.Combine(root, "Carestream RIS");
+            File.Copy("/bin/sleep", running);
+            using (Process clientProcess = Process.Start(new ProcessStartInfo(running, "60") { UseShellExecute = false }))
+            {
+                Assert.Equal(1, Run(link + "?mode=LimitedInstall"));
+                clientProcess.Kill();
+                clientProcess.WaitForExit();
+            }
+            Assert.False(File.Exists(Path.Combine(client, "Lib", "Helper.dll")));
 
             Assert.Equal(0, Run(link + "?mode=LimitedInstall"));
 
@@ -119,7 +130,12 @@ namespace RISClientInstaller.Tests
             string package = Path.Combine(root, "package");
             Fake(Path.Combine(package, "Elevated", "ElevatedRISInstaller.exe"), "1.0");
             Fake(Path.Combine(package, "Elevated", "NDP462-KB3151800-x86-x64-AllOS-ENU.exe"), "1.0");
-            Directory.CreateDirectory(Path.Combine(web, "Configuration"));
+            //a broken package stops the install, and is replaced by the next download
+            Serve("Configuration/Elevated.zip", "not an archive");
+            Assert.Equal(1, Run(link + "?mode=Install"));
+            Assert.False(Directory.Exists(Path.Combine(app, "Elevated")));
+            File.Delete(Path.Combine(web, "Configuration", "Elevated.zip"));
+
             using (Process zip = Process.Start(new ProcessStartInfo("7z", "a -t7z \"" + Path.Combine(web, "Configuration", "Elevated.zip") + "\" Elevated") { WorkingDirectory = package, UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 zip.StandardOutput.ReadToEnd();
