@@ -28,7 +28,7 @@ namespace RISClientInstaller
         {
             Application.ThreadException += new System.Threading.ThreadExceptionEventHandler(Application_ThreadException);
 
-            if (System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").ToString().ToLower().Equals("x86"))
+            if (System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").ToLower().Equals("x86"))
             {
                 MessageBox.Show("OS version is not supported for running 64 bit application");
                 Environment.Exit(0);
@@ -55,7 +55,7 @@ namespace RISClientInstaller
 
                 for (int i=0;queryColl!=null && i<queryColl.Count;i++)
                 {
-                    queryColl.Set(queryColl.Keys[i].ToString(), queryColl.Get(i).ToUpper());
+                    queryColl.Set(queryColl.Keys[i], queryColl.Get(i).ToUpper());
                 }
 
                 if (queryColl != null && queryColl["debugvs"] != null && queryColl["debugvs"] == "True".ToUpper())
@@ -90,7 +90,7 @@ namespace RISClientInstaller
 
                         bool lowerbuild = false;
 
-                        string returnVersion = ReadWebFile(RISAppWebLocation.ToString() + "/Configuration/r2ui_version.txt");
+                        string returnVersion = ReadWebFile(RISAppWebLocation + "/Configuration/r2ui_version.txt");
                         string[] sversion = returnVersion.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                         string[] returnRISversion = sversion[0].Replace("var version = '", "").Replace("';", "").Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                         string[] returnReleaseVersion = sversion[1].Replace("var ComVersion = 'Version ", "").Replace("';", "").Replace("(64-bit)", "").Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
@@ -117,7 +117,7 @@ namespace RISClientInstaller
                             //update configuration file as well
                             try
                             {
-                                string configuration = ReadWebFile(RISAppWebLocation.ToString() + "/Configuration/r2WorkstationConfig.htm").Replace("~~", "\r\n");
+                                string configuration = ReadWebFile(RISAppWebLocation + "/Configuration/r2WorkstationConfig.htm").Replace("~~", "\r\n");
 
                                 string RISClientSettings = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Carestream\RIS";
                                 if (!Directory.Exists(RISClientSettings))
@@ -171,7 +171,7 @@ namespace RISClientInstaller
                                         bool exeneedUpdate = false;
                                         try
                                         {
-                                            string filesAndFolderschanges = ReadWebFile(RISAppWebLocation.ToString() + "/Patch/PatchFilesChanged.txt").Replace("~~", "\r\n");
+                                            string filesAndFolderschanges = ReadWebFile(RISAppWebLocation + "/Patch/PatchFilesChanged.txt").Replace("~~", "\r\n");
                                             string[] fileParts = filesAndFolderschanges.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries); 
                                             foreach (string file in fileParts)
                                             {
@@ -188,7 +188,7 @@ namespace RISClientInstaller
                                                                 {
                                                                     Directory.CreateDirectory((RISClientInstallActualLocation + @"\" + file).Substring(0, ((RISClientInstallActualLocation + @"\" + file).LastIndexOf('\\'))));
                                                                 }
-                                                                client.DownloadFile(new Uri(RISAppWebLocation.ToString() + "/Patch/" + file), RISClientInstallActualLocation + @"\" + file);
+                                                                client.DownloadFile(new Uri(RISAppWebLocation + "/Patch/" + file), RISClientInstallActualLocation + @"\" + file);
                                                             }
                                                             logRISPatchInstaller += "Downloaded file: " + file + Environment.NewLine;
                                                         }
@@ -207,7 +207,7 @@ namespace RISClientInstaller
                                                 logRISPatchInstaller += "About to download file: Lanvirio RIS.exe" + Environment.NewLine;
                                                 using (WebClient client = new WebClient())
                                                 {
-                                                    client.DownloadFile(new Uri(RISAppWebLocation.ToString() + "/Patch/Lanvirio RIS.exe"), RISClientInstallActualLocation +  @"\Carestream RIS.exe");
+                                                    client.DownloadFile(new Uri(RISAppWebLocation + "/Patch/Lanvirio RIS.exe"), RISClientInstallActualLocation +  @"\Carestream RIS.exe");
                                                 }
                                                 logRISPatchInstaller += "Downloaded file: Lanvirio RIS.exe" + Environment.NewLine;
                                             }
@@ -264,7 +264,7 @@ namespace RISClientInstaller
                     {
                         using (WebClient client = new WebClient())
                         {
-                            client.DownloadFile(new Uri(RISAppWebLocation.ToString() + "/Configuration/Elevated.zip"), Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.zip");
+                            client.DownloadFile(new Uri(RISAppWebLocation + "/Configuration/Elevated.zip"), Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.zip");
                         }
                     }
                     catch (Exception ex)
@@ -394,7 +394,7 @@ namespace RISClientInstaller
             string loadPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Carestream\RIS";
             string ADFSSSOPath = loadPath + @"\RisPacsIntegration";
 
-            string returnXMLVersion = ReadWebFile(RISWebLocation.ToString() + "/Configuration/RISVersion.xml");
+            string returnXMLVersion = ReadWebFile(RISWebLocation + "/Configuration/RISVersion.xml");
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(returnXMLVersion);
@@ -444,7 +444,7 @@ namespace RISClientInstaller
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
         {
-            MessageBox.Show(e.Exception.Message.ToString());
+            MessageBox.Show(e.Exception.Message);
         }
 
 
@@ -467,8 +467,7 @@ namespace RISClientInstaller
             {
                 //normal flow, file copy install in Program Files
                 RISClientInstallActualLocation = getProgramFilesPath() + @"\Carestream\RIS";
-                string programFilesLocation = getProgramFilesPath();
-                return programFilesLocation + @"\Carestream";
+                return getProgramFilesPath() + @"\Carestream";
             }
 
         }
