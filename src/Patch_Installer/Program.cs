@@ -84,7 +84,7 @@ namespace RISClientInstaller
                     {
                         byte[] bytes = File.ReadAllBytes(RISClientInstallActualLocation + @"\Carestream RIS.exe");
                         System.Threading.Thread.Sleep(100);
-                        string servedVersion = Assembly.Load(bytes).GetName().Version.ToString();
+                        string localAssemblyVersion = Assembly.Load(bytes).GetName().Version.ToString();
                         FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(RISClientInstallActualLocation + @"\Carestream RIS.exe");
                         string localReleaseVersion = fileVersionInfo.ProductVersion;
 
@@ -111,7 +111,7 @@ namespace RISClientInstaller
                         
                         
                         //if assembly version matches the served version or release build is older than served release
-                        if (servedRISVersion == servedVersion || lowerbuild)
+                        if (servedRISVersion == localAssemblyVersion || lowerbuild)
                         {
                             bool skipExe = true;
                             //update configuration file as well
@@ -222,13 +222,13 @@ namespace RISClientInstaller
                                         logRISPatchInstaller += "Finished patch installer";
 
                                         string loadPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Carestream\RIS";
-                                        string logIndex = loadPath + @"\log\core";
-                                        if (!Directory.Exists(logIndex))
+                                        string logFolder = loadPath + @"\log\core";
+                                        if (!Directory.Exists(logFolder))
                                         {
-                                            System.IO.Directory.CreateDirectory(logIndex);
+                                            System.IO.Directory.CreateDirectory(logFolder);
                                         }
 
-                                        File.WriteAllText(logIndex + @"\RISPatchInstallerLog.txt",logRISPatchInstaller);
+                                        File.WriteAllText(logFolder + @"\RISPatchInstallerLog.txt",logRISPatchInstaller);
 
                                         if (!updateError)
                                         {
@@ -298,9 +298,9 @@ namespace RISClientInstaller
                         }
                         else { SevenZipExtractor.SetLibraryPath(System.Environment.CurrentDirectory + @"\7z.dll"); }
 
-                        SevenZipExtractor tmp = new SevenZipExtractor(Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.7z");
-                        tmp.PreserveDirectoryStructure = true;
-                        tmp.ExtractArchive(Path.GetDirectoryName(Application.ExecutablePath));
+                        SevenZipExtractor extractor = new SevenZipExtractor(Path.GetDirectoryName(Application.ExecutablePath) + @"\Elevated.7z");
+                        extractor.PreserveDirectoryStructure = true;
+                        extractor.ExtractArchive(Path.GetDirectoryName(Application.ExecutablePath));
                     }
                     catch (Exception ex)
                     {
@@ -407,7 +407,7 @@ namespace RISClientInstaller
             
             string version_file = loadPath + @"\RISVersion.xml";
             string version_file2 = ADFSSSOPath + @"\RISVersion.xml";
-            string killtime = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+            string versionUpgradeDate = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
 
             if (File.Exists(version_file))
             {
@@ -427,7 +427,7 @@ namespace RISClientInstaller
                 writer.WriteElementString("CommercializedVersion", commerciliazedVersion);
                 writer.WriteElementString("InternalVersion", internalVersion);
                 writer.WriteElementString("InstallerVersion", installerVersion);
-                writer.WriteElementString("VersionUpgradeDate", killtime);
+                writer.WriteElementString("VersionUpgradeDate", versionUpgradeDate);
                 writer.WriteElementString("Comments", comment);
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
@@ -454,13 +454,13 @@ namespace RISClientInstaller
 
             //RIS Client will be installed under HKLM Program Files
             //but if it already exists as clickonce under user profile, it should remlain so
-            string getOldInstallLocusertProfile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Carestream\RIS\Assemblies";
+            string userProfileInstallLocation = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Carestream\RIS\Assemblies";
 
-            if ((Directory.Exists(getOldInstallLocusertProfile)) && (File.Exists(getOldInstallLocusertProfile + @"\Carestream RIS.exe")))
+            if ((Directory.Exists(userProfileInstallLocation)) && (File.Exists(userProfileInstallLocation + @"\Carestream RIS.exe")))
             {
                 //Existing installed in ClickOnce users profile, we keep it there
                 //file copy needed
-                RISClientInstallActualLocation = getOldInstallLocusertProfile;
+                RISClientInstallActualLocation = userProfileInstallLocation;
                 return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             }
             else
